@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace AdbStudio;
+
+public partial class App : Application
+{
+}
