@@ -72,7 +72,7 @@ namespace AdbStudio.Tests
         }
 
         [Fact]
-        public void Remote_control_starts_scrcpy_with_the_chosen_options_and_stops_it()
+        public async Task Remote_control_starts_scrcpy_with_the_chosen_options_and_stops_it()
         {
             string record = TempPath() + ".mp4";
             var (ok, message) = _adb.LaunchScrcpy(Phone, 0, 16, 60, stayAwake: true, turnScreenOff: true, alwaysOnTop: false,
@@ -82,8 +82,16 @@ namespace AdbStudio.Tests
             Assert.True(File.Exists(record));
             _adb.StopScrcpy();
             long size = new FileInfo(record).Length;
-            Task.Delay(300).Wait();
+            await Task.Delay(300);
             Assert.Equal(size, new FileInfo(record).Length);
+        }
+
+        [Fact]
+        public void External_cmd_that_cannot_start_says_so_in_the_terminal()
+        {
+            if (OperatingSystem.IsWindows()) return; // there it opens a real cmd.exe window
+            _adb.OpenExternalCmdTerminal();
+            Assert.StartsWith("Could not open cmd.exe", _terminal.ToString());
         }
 
         [Fact]
