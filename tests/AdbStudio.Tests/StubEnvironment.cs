@@ -45,21 +45,11 @@ namespace AdbStudio.Tests
         public static void EditDevice(string serial, Action<JsonObject> edit)
         {
             string home = Environment.GetEnvironmentVariable("ADB_STUB_HOME")!;
-            if (!Directory.Exists(home)) CopyTree(Path.Combine(Stubs, "devices"), home);
+            if (!Directory.Exists(home)) System.Diagnostics.Process.Start("adb", "devices")!.WaitForExit(); // the stand-in seeds the folder
             string file = Path.Combine(home, serial, "device.json");
             var state = JsonNode.Parse(File.ReadAllText(file))!.AsObject();
             edit(state);
             File.WriteAllText(file, state.ToJsonString());
-        }
-
-        private static void CopyTree(string from, string to)
-        {
-            foreach (var file in Directory.GetFiles(from, "*", SearchOption.AllDirectories))
-            {
-                string target = Path.Combine(to, Path.GetRelativePath(from, file));
-                Directory.CreateDirectory(Path.GetDirectoryName(target)!);
-                File.Copy(file, target);
-            }
         }
 
         // An APK as the stand-in reads it: a zip holding a plain-text AndroidManifest.xml
