@@ -285,7 +285,8 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Resets every device-derived label to its placeholder and empties both package collections.
+    /// Resets every device-derived label to its placeholder and empties both package collections,
+    /// the permission lists and the storage listing. The root profile stays for use in fastboot.
     /// </summary>
     private void ClearDeviceDetails()
     {
@@ -299,6 +300,10 @@ public partial class MainWindow : Window
         _allPackages.Clear();
         _filteredPackages.Clear();
         PackageCountText.Text = "0 packages";
+        PermPackageCombo.ItemsSource = null;
+        _permissions.Clear();
+        _storageItems.Clear();
+        StorageUsageText.Text = string.Empty;
     }
 
     /// <summary>
@@ -881,11 +886,17 @@ public partial class MainWindow : Window
         var packagesToSelect = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         string raw = File.ReadAllText(dialog.FileName).Trim();
         // The format is chosen by content, not by extension. Text starting with "{" is parsed as
-        // an AppPreset JSON object. Anything else is read as one package per line, with blank
-        // lines and lines starting with "#" skipped.
+        // an AppPreset JSON object; a malformed one is reported and changes no selection. Anything
+        // else is read as one package per line, with blank lines and lines starting with "#" skipped.
         if (raw.StartsWith("{"))
         {
-            var preset = JsonSerializer.Deserialize<AppPreset>(raw);
+            AppPreset? preset;
+            try { preset = JsonSerializer.Deserialize<AppPreset>(raw); }
+            catch (JsonException ex)
+            {
+                Log($"Could not load preset '{Path.GetFileName(dialog.FileName)}': {ex.Message}");
+                return;
+            }
             if (preset?.Packages != null)
                 foreach (var p in preset.Packages) packagesToSelect.Add(p);
         }

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Net.Http.Json;
+using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -182,12 +183,52 @@ namespace AdbStudio.Services
                     await respMsg.Content.CopyToAsync(fs);
                 }
 
-                // Launch the installer silently
+                // Launch the installer silently, only once its Authenticode signature is verified
+                if (!HasValidSignature(targetFile))
+                {
+                    File.Delete(targetFile);
+                    return (false, string.Empty, "Update download failed: the installer's signature could not be verified.");
+                }
                 var psi = new ProcessStartInfo { FileName = targetFile, Arguments = "/SILENT", UseShellExecute = true };
                 Process.Start(psi);
                 return (true, targetFile, "Downloaded update to " + targetFile + " and launched installer.");
             }
             catch (Exception ex) { return (false, string.Empty, "Update download failed: " + ex.Message); }
+        }
+
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+        private struct WinTrustFileInfo { public int cbStruct; public string pcwszFilePath; public IntPtr hFile, pgKnownSubject; }
+
+        [StructLayout(LayoutKind.Sequential)]
+        private struct WinTrustData
+        {
+            public int cbStruct; public IntPtr pPolicyCallbackData, pSIPClientData;
+            public int dwUIChoice, fdwRevocationChecks, dwUnionChoice; public IntPtr pFile;
+            public int dwStateAction; public IntPtr hWVTStateData, pwszURLReference;
+            public int dwProvFlags, dwUIContext; public IntPtr pSignatureSettings;
+        }
+
+        [DllImport("wintrust.dll")]
+        private static extern int WinVerifyTrust(IntPtr hwnd, ref Guid action, ref WinTrustData data);
+
+        // WinVerifyTrust with WINTRUST_ACTION_GENERIC_VERIFY_V2, no UI, on the file (WTD_UI_NONE, WTD_CHOICE_FILE)
+        private static bool HasValidSignature(string file)
+        {
+            if (!OperatingSystem.IsWindows()) return false;
+            var fileInfo = new WinTrustFileInfo { cbStruct = Marshal.SizeOf<WinTrustFileInfo>(), pcwszFilePath = file };
+            IntPtr pFile = Marshal.AllocHGlobal(fileInfo.cbStruct);
+            try
+            {
+                Marshal.StructureToPtr(fileInfo, pFile, false);
+                var data = new WinTrustData { cbStruct = Marshal.SizeOf<WinTrustData>(), dwUIChoice = 2, dwUnionChoice = 1, pFile = pFile };
+                var action = new Guid("00AAC56B-CD44-11D0-8CC2-00C04FC295EE");
+                return WinVerifyTrust(IntPtr.Zero, ref action, ref data) == 0;
+            }
+            finally
+            {
+                Marshal.DestroyStructure<WinTrustFileInfo>(pFile);
+                Marshal.FreeHGlobal(pFile);
+            }
         }
     }
 }
