@@ -1266,7 +1266,7 @@ public partial class MainWindow : Window
             stayAwake: ScrcpyStayAwakeCheck?.IsChecked == true,
             turnScreenOff: screenOff,
             alwaysOnTop: ScrcpyAlwaysOnTopCheck?.IsChecked == true,
-            borderless: ScrcpyFullscreenCheck?.IsChecked == true,
+            borderless: ScrcpyBorderlessCheck?.IsChecked == true,
             noAudio: ScrcpyNoAudioCheck?.IsChecked == true,
             recordPath: recordPath
         );
