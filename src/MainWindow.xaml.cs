@@ -358,7 +358,7 @@ public partial class MainWindow : Window
         {
             var dis = await _adb.DisableRootAsync(serial);
             UpdateRootUiState();
-            Log(dis.Item2);
+            Log(dis.Message);
             
             // Restart interactive shell if it was running
             if (_adb.IsInteractiveShellRunning)
@@ -1157,14 +1157,14 @@ public partial class MainWindow : Window
         await DispatchTerminalInputAsync();
     }
 
-    private async void TerminalInputBox_KeyDown(object sender, System.Windows.Input.KeyEventArgs e)
+    private async void TerminalInputBox_KeyDown(object sender, KeyEventArgs e)
     {
-        if (e.Key == System.Windows.Input.Key.Enter)
+        if (e.Key == Key.Enter)
         {
             e.Handled = true;
             await DispatchTerminalInputAsync();
         }
-        else if (e.Key == System.Windows.Input.Key.Up)
+        else if (e.Key == Key.Up)
         {
             e.Handled = true;
             // Up arrow walks back through history and stops at the first entry (index 0). Right
@@ -1177,7 +1177,7 @@ public partial class MainWindow : Window
                 TerminalInputBox.CaretIndex = TerminalInputBox.Text.Length;
             }
         }
-        else if (e.Key == System.Windows.Input.Key.Down)
+        else if (e.Key == Key.Down)
         {
             e.Handled = true;
             // Down arrow steps forward while an older entry is shown. Past the newest entry it
